@@ -90,8 +90,6 @@ namespace Common.Log
                 // 增加文件日志记录
                 srLogWriters.Add(new TxtLogWriter());
 
-                // 读取配置文件
-                InitAppConfig();
                 // 线程异步写Log
                 ThreadPool.QueueUserWorkItem(state =>
                 {
@@ -122,11 +120,14 @@ namespace Common.Log
                             Thread.Sleep(30);
                     }
                 });
+                // 读取配置文件
+                InitAppConfig();
             }
             catch (Exception)
             {
                 // This runs from the static constructor, so the message is only queued when the
-                // filter allows Error. It is written only if the worker was already started.
+                // filter allows Error. The worker was started before InitAppConfig, so it writes this
+                // message and later ones once the static constructor has finished.
                 WriteLog(new MsgInfo { Content = "日志初始化错误。" });
             }
         }

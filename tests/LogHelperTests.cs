@@ -128,6 +128,15 @@ namespace Common.Log.Tests
         }
 
         [Fact]
+        public void StartUp_WritesTheInitErrorAndLaterMessagesWhenTheConfigCannotBeRead()
+        {
+            StartInFreshDomain(mRoot, "<configuration><appSettings><add key=\"LogSize\" value=\"10\"></appSettings></configuration>", WriteAfterStart);
+
+            string log = WaitFor(Path.Combine(DayFolder(mRoot), "HotTemp", "_Error.log"), "after start-up");
+            Assert.Contains(" =>  日志初始化错误。 [", log);
+        }
+
+        [Fact]
         public void FolderHelpers_ListAFolderAndTellAMissingOne()
         {
             string file = Path.Combine(mRoot, "f.txt");
@@ -183,6 +192,11 @@ namespace Common.Log.Tests
             AppDomain.CurrentDomain.SetData("LogRootPath", LogHelper.LogRootPath);
             AppDomain.CurrentDomain.SetData("LogSaveTime", LogHelper.LogSaveTime);
             AppDomain.CurrentDomain.SetData("LogSize", LogHelper.LogSize);
+        }
+
+        private static void WriteAfterStart()
+        {
+            LogHelper.WriteLog("after", "start-up", ErrLevel.Error);
         }
 
         private static string DayFolder(string root)
