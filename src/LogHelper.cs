@@ -111,7 +111,15 @@ namespace Common.Log
                             if (errorMsg == null) continue;
                             foreach (var path in srLogWriters)
                             {
-                                path.WriteLogInfo(errorMsg);
+                                try
+                                {
+                                    path.WriteLogInfo(errorMsg);
+                                }
+                                catch (Exception)
+                                {
+                                    // A message that cannot be written is dropped, so the worker
+                                    // goes on with the next one.
+                                }
                             }
 
                             errorMsg = null;
@@ -408,13 +416,16 @@ namespace Common.Log
         /// <param name="model"></param>
         public void WriteLogInfo(MsgInfo model)
         {
+            // A call that threw before the reset at the end may have left a path in mLogFile.
+            mLogFile = "";
+
             // Folder layout is Log\<year>\<month without leading zero>\<yyyyMMdd>, e.g.
             // Log\2024\3\20240305. The cleanup in InitAppConfig only deletes at the day level,
             // parsing the day folder name as yyyyMMdd.
             string path = LogHelper.LogRootPath + "\\Log\\" + DateTime.Now.Year + "\\" + DateTime.Now.Month + "\\" + DateTime.Now.ToString("yyyyMMdd");
             
             // With a category set, the file name part stays whatever mLogFile held before, which
-            // is empty after each call, so the file is "<category folder>\_<level>.log". Only with
+            // is empty here, so the file is "<category folder>\_<level>.log". Only with
             // Unknown does the level also become the file name, giving "<day
             // folder>\Error_Error.log".
             if (model.FileNamePath != PathEnum.Unknown)
@@ -475,7 +486,7 @@ namespace Common.Log
 
 
             // Resetting here keeps the next message from prefixing the previous full path. An
-            // exception thrown above skips this reset.
+            // exception thrown above skips this reset, so the method also resets at its start.
             mLogFile = "";
         }
 

@@ -50,6 +50,20 @@ namespace Common.Log.Tests
         }
 
         [Fact]
+        public void WriteLog_GoesOnWithTheNextMessageWhenAFileCannotBeWritten()
+        {
+            LogHelper.LogRootPath = mRoot;
+            string folder = Path.Combine(DayFolder(mRoot), "RL");
+            // A folder where the Warn file belongs makes that write fail.
+            Directory.CreateDirectory(Path.Combine(folder, "_Warn.log"));
+
+            LogHelper.WriteLog(new MsgInfo { Caption = "not", Content = "written", ErrLevel = ErrLevel.Warn, FileNamePath = PathEnum.RL });
+            LogHelper.WriteLog(new MsgInfo { Caption = "written", Content = "after", ErrLevel = ErrLevel.Info, FileNamePath = PathEnum.RL });
+
+            WaitFor(Path.Combine(folder, "_Info.log"), "written after");
+        }
+
+        [Fact]
         public void WriteLog_KeepsOnlyTheLevelsThatLogAllowLevelAllows()
         {
             LogHelper.LogRootPath = mRoot;
