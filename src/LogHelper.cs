@@ -57,7 +57,7 @@ namespace Common.Log
         /// <summary>
         /// 异常队列
         /// </summary>
-        private static readonly Queue<MsgInfo> srExceptionStringQueue = new Queue<MsgInfo>();
+        private static readonly Queue<MsgInfo> srMsgQueue = new Queue<MsgInfo>();
 
         /// <summary>
         /// 日志记录
@@ -100,20 +100,20 @@ namespace Common.Log
                     {
                         // Count is read outside the lock. Only this thread dequeues, so a nonzero
                         // count stays valid until the Dequeue.
-                        if (srExceptionStringQueue.Count > 0)
+                        if (srMsgQueue.Count > 0)
                         {
-                            lock (srExceptionStringQueue)
+                            lock (srMsgQueue)
                             {
-                                errorMsg = srExceptionStringQueue.Dequeue();
+                                errorMsg = srMsgQueue.Dequeue();
                             }
                             // The queued message is skipped here, but the queue never holds null
                             // because WriteLog drops null.
                             if (errorMsg == null) continue;
-                            foreach (var path in srLogWriters)
+                            foreach (var writer in srLogWriters)
                             {
                                 try
                                 {
-                                    path.WriteLogInfo(errorMsg);
+                                    writer.WriteLogInfo(errorMsg);
                                 }
                                 catch (Exception)
                                 {
@@ -263,9 +263,9 @@ namespace Common.Log
             if (AllowLog.ToLower()=="no") return;
             if (exceptionTxt != null && (AllowLog.ToLower() == "all" || AllowLog.ToLower() == exceptionTxt.ErrLevel.ToString().ToLower()))
             {
-                lock (srExceptionStringQueue)
+                lock (srMsgQueue)
                 {
-                    srExceptionStringQueue.Enqueue(exceptionTxt);
+                    srMsgQueue.Enqueue(exceptionTxt);
                 }
             }
         }
