@@ -358,7 +358,7 @@ namespace Common.Log
 
 
 
-        private void VtLog(string text, ErrLevel err)
+        private void WriteToLogFile(string text, ErrLevel err)
         {
             // The level name is appended to the prefix, e.g. prefix "...\HotTemp\" plus Warn gives
             // "...\HotTemp\_Warn.log".
@@ -447,32 +447,32 @@ namespace Common.Log
                 case ErrLevel.Info:
                     {
 
-                        VtLog("[INFO] " + model.AddTime + " => " + model.Caption + " " + model.Content,model.ErrLevel);
+                        WriteToLogFile("[INFO] " + model.AddTime + " => " + model.Caption + " " + model.Content,model.ErrLevel);
                         break;
                     }
                 case ErrLevel.Debug:
                     {
-                        VtLog("[DEBUG] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                        WriteToLogFile("[DEBUG] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                         break;
                     }
                 case ErrLevel.Warn:
                     {
-                        VtLog("[WARN] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                        WriteToLogFile("[WARN] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                         break;
                     }
                 case ErrLevel.Error:
                     {
-                        VtLog("[ERROR] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                        WriteToLogFile("[ERROR] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                         break;
                     }
                 case ErrLevel.Status:
                     {
-                        VtLog("[STATUS] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                        WriteToLogFile("[STATUS] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                         break;
                     }
                 case ErrLevel.Test:
                 {
-                    VtLog("[Test] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    WriteToLogFile("[Test] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                     break;
 
                 }
