@@ -311,16 +311,16 @@ namespace Common.Log
         {
             if (Directory.Exists(path))
             {
-                String[] countrys = Directory.GetDirectories(path);
+                String[] directories = Directory.GetDirectories(path);
                 // Only the last path segment of each subfolder is returned, so callers rebuild
                 // full paths from the parent.
-                String[] countrys2 = new string[countrys.Length];
-                for (int i = 0; i < countrys.Length; i++)
+                String[] names = new string[directories.Length];
+                for (int i = 0; i < directories.Length; i++)
                 {
-                    countrys2[i] = Path.GetFileName(countrys[i]);
+                    names[i] = Path.GetFileName(directories[i]);
 
                 }
-                return countrys2;
+                return names;
             }
             else
                 return null;
