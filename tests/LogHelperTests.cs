@@ -9,7 +9,7 @@ using Xunit;
 namespace Common.Log.Tests
 {
     /// <summary>
-    /// Each job of LogHelper, run as a calling program runs it, then the rules it rests on.
+    /// LogHelper as a calling program uses it: writing, start-up and the folder helpers.
     /// </summary>
     public class LogHelperTests : IDisposable
     {
